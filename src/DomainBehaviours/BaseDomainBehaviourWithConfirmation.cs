@@ -110,7 +110,7 @@ public abstract class BaseDomainBehaviourWithConfirmation: IDomainBehaviour
     /// <inheritdoc />
     public ValueTask CloseAsync(UnitOfWorkStages value)
     {
-        if (value != UnitOfWorkStages.Successful)
+        if (value != UnitOfWorkStages.Success)
         {
             // Created only once, on the first non-successful close, and reused after that. It
             // keeps whatever monitor the latest Save stored before that moment, so a later Save
@@ -128,7 +128,7 @@ public abstract class BaseDomainBehaviourWithConfirmation: IDomainBehaviour
     /// <inheritdoc />
     public void Close(UnitOfWorkStages value)
     {
-        if (value != UnitOfWorkStages.Successful)
+        if (value != UnitOfWorkStages.Success)
         {
             // This uses the same lazy instance as CloseAsync, so the sync and async close paths
             // share one repair behaviour and one captured monitor.

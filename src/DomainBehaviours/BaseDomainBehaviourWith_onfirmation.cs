@@ -110,13 +110,13 @@ namespace Acme.Wattle.DomainObjects.DomainBehaviours
         #region Действия по закрытию unitOfWork.
 
         /// <summary>
-        /// A Commit stage runs the success action directly, without verification. Any other stage
+        /// A Success stage runs the success action directly, without verification. Any other stage
         /// is handed to the nested behaviour, which may verify the commit and then run the success
         /// or failure action.
         /// </summary>
         public ValueTask CloseAsync(UnitOfWorkStages value)
         {
-            if (value == UnitOfWorkStages.Commit)
+            if (value == UnitOfWorkStages.Success)
                 return DoSuccessfulAsync();
 
             // The monitor is read only when the nested behaviour is created. A later Save does not
@@ -131,7 +131,7 @@ namespace Acme.Wattle.DomainObjects.DomainBehaviours
         /// </summary>
         public void Close(UnitOfWorkStages value)
         {
-            if (value == UnitOfWorkStages.Commit)
+            if (value == UnitOfWorkStages.Success)
             {
                 DoSuccessful();
             }
@@ -326,7 +326,7 @@ namespace Acme.Wattle.DomainObjects.DomainBehaviours
         protected abstract ValueTask<UnitOfWorkCommitVerifyingResult> DoVerifyAsync(IMappersSession mappersSession);
 
         /// <summary>
-        /// This is called both on a direct Commit close and after a successful verification, so it
+        /// This is called both on a direct Success close and after a successful verification, so it
         /// may run on either path.
         /// </summary>
         protected abstract void DoSuccessful();

@@ -68,7 +68,7 @@ public abstract class MappersQueueItemRepair: BaseMappersQueueItemRepair
     }
 
     /// <summary>
-    /// Always reports ItemCompleted, even when the fail callback runs. Exceptions from either
+    /// Always reports Successful, even when the fail callback runs. Exceptions from either
     /// callback propagate to the caller.
     /// </summary>
     protected override async ValueTask<QueueItemProcessResult> RepairAsync(IQueueItemProcessor queue, ProcessMode processMode)
@@ -82,7 +82,7 @@ public abstract class MappersQueueItemRepair: BaseMappersQueueItemRepair
             await DoFailAsync().ConfigureAwait(false);
         }
 
-        return QueueItemProcessResult.ItemCompleted;
+        return QueueItemProcessResult.Successful;
     }
 
     protected override QueueItemProcessResult Repair(IQueueItemProcessor queue, ProcessMode processMode)
@@ -96,7 +96,7 @@ public abstract class MappersQueueItemRepair: BaseMappersQueueItemRepair
             DoFail();
         }
 
-        return QueueItemProcessResult.ItemCompleted;
+        return QueueItemProcessResult.Successful;
     }
     
     protected abstract UnitOfWorkCommitVerifyingResult DoVerify(IMappersSession mappersSession);

@@ -126,11 +126,11 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices
         {
             // Without an identities service, a null context index is passed on to the shared
             // helper.
-            return DoGetEnumerator(m_identitiesService?.Contexts1, context, DoGetEnumeratorByContext1);
+            return DoGetEnumerator<TDomainObject, TContext1, TMapperDto>(m_identitiesService?.Contexts1, context, DoGetEnumeratorByContext1);
         }
         public IAsyncEnumerable<TDomainObject> GetEnumeratorByContext1Async(TContext1 context, CancellationToken cancellationToken = default)
         {
-            return DoGetEnumeratorAsync(m_identitiesService?.Contexts1, context, DoGetEnumeratorByContext1Async, cancellationToken);
+            return DoGetEnumeratorAsync<TDomainObject, TContext1>(m_identitiesService?.Contexts1, context, DoGetEnumeratorByContext1Async, cancellationToken);
         }
         public long GetObjectsCountByContext1(TContext1 context)
         {
@@ -143,11 +143,11 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices
 
         public IEnumerable<TDomainObject> GetEnumeratorByContext2(TContext2 context)
         {
-            return DoGetEnumerator(m_identitiesService?.Contexts2, context, DoGetEnumeratorByContext2);
+            return DoGetEnumerator<TDomainObject, TContext2, TMapperDto>(m_identitiesService?.Contexts2, context, DoGetEnumeratorByContext2);
         }
         public IAsyncEnumerable<TDomainObject> GetEnumeratorByContext2Async(TContext2 context, CancellationToken cancellationToken = default)
         {
-            return DoGetEnumeratorAsync(m_identitiesService?.Contexts2, context, DoGetEnumeratorByContext2Async, cancellationToken);
+            return DoGetEnumeratorAsync<TDomainObject, TContext2>(m_identitiesService?.Contexts2, context, DoGetEnumeratorByContext2Async, cancellationToken);
         }
         public long GetObjectsCountByContext2(TContext2 context)
         {

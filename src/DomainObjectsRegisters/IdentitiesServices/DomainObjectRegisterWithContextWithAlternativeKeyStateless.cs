@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Acme.Wattle.Caching.Interfaces;
 using Acme.Wattle.DomainObjects.IdentitiesServices;
 using Acme.Wattle.DomainObjects.Interfaces;
-using Acme.Wattle.Infrastructures.Instrumentations;
+using static Acme.Wattle.Infrastructures.Instrumentations;
 using Acme.Wattle.Mappers.Interfaces;
 using Acme.Wattle.Mappers.Primitives;
 using Acme.Wattle.Utils;
@@ -59,7 +59,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices {
             var mapper = mappers.GetMapper<TMapper>();
             // A mapper flagged NoUnitOfWork always gets the empty verifying factory, even if a
             // factory was supplied.
-            if (mapper.Options.HasFlag(IMapperOptions.NoUnitOfWork)) {
+            if (mapper.Options.HasFlag(MapperOptions.NoUnitOfWork)) {
                 m_unitOfWorkCommitVerifyingFactory = new UnitOfWorkCommitVerifyingFactoryEmpty(m_unitOfWorkProvider);
             } else {
                 // A null factory falls back to the empty one, so

@@ -1,0 +1,12 @@
+namespace Acme.Wattle.CodeGeneration.Common;
+
+/// <summary>
+/// Место хранения схемы маппера.
+/// </summary>
+public enum SchemaMapperStorage
+{
+    /// <summary>
+    /// Встроенный ресурс.
+    /// </summary>
+    Embedded
+}

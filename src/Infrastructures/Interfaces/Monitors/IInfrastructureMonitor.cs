@@ -1,0 +1,8 @@
+namespace Acme.Wattle.Infrastructures.Interfaces.Monitors;
+
+/// <summary>
+/// Монитор инфраструктуры.
+/// </summary>
+public interface IInfrastructureMonitor
+{
+}

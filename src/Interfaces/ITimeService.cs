@@ -1,0 +1,8 @@
+namespace Acme.Wattle.DomainObjects.Interfaces;
+
+/// <summary>
+/// Сервис времени.
+/// </summary>
+public interface ITimeService
+{
+}

@@ -1,0 +1,8 @@
+namespace Acme.Wattle.DomainObjects.Interfaces;
+
+/// <summary>
+/// Политика исключений рабочих процессов.
+/// </summary>
+public interface IWorkflowExceptionPolicy
+{
+}
