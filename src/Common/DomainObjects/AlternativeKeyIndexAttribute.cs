@@ -8,18 +8,15 @@ namespace Acme.Wattle.Common.DomainObjects;
 [AttributeUsage(AttributeTargets.Struct | AttributeTargets.Class, Inherited = false)]
 public sealed class AlternativeKeyIndexAttribute : Attribute
 {
+    private readonly string[] m_memberNames; // Имена полей или свойств ключа
+
     /// <summary>
     /// Создаёт атрибут с именами полей или свойств ключа.
     /// </summary>
     public AlternativeKeyIndexAttribute(params string[] memberNames)
     {
-        MemberNames = memberNames;
+        m_memberNames = memberNames;
     }
-
-    /// <summary>
-    /// Имена полей или свойств ключа.
-    /// </summary>
-    public string[] MemberNames { get; }
 
     /// <summary>
     /// Получить типы и значения ключа <typeparamref name="TKey"/>: по атрибуту - его поля или свойства,
@@ -33,7 +30,7 @@ public sealed class AlternativeKeyIndexAttribute : Attribute
             return (new[] { typeof(TKey) }, key => new object[] { key! });
         }
 
-        var members = attribute.MemberNames
+        var members = attribute.m_memberNames
                                .Select(name => typeof(TKey).GetField(name) as MemberInfo
                                                ?? typeof(TKey).GetProperty(name)
                                                ?? throw new MissingMemberException(typeof(TKey).FullName, name))
