@@ -23,6 +23,20 @@ public class ContextRegistersTests
         world.UnitOfWorks.Begin();
     }
 
+    private static void AssertListedByShopAndColor(IDomainObjectRegisterWithContext2<Item, int, string> register)
+    {
+        Assert.Equal(new long[] { 1, 2 }, Ids(register.GetEnumeratorByContext1(1)));
+        Assert.Equal(1, register.GetObjectsCountByContext1(2));
+        Assert.Equal(new long[] { 1, 3 }, Ids(register.GetEnumeratorByContext2("red")));
+        Assert.Equal(1, register.GetObjectsCountByContext2("blue"));
+    }
+
+    private static void AssertFoundByCode(IDomainObjectRegisterWithAlternativeKey<Item, string> register)
+    {
+        Assert.Equal(3, register.FindByKey("C")?.Identity);
+        Assert.True(register.ExistsByKey("B"));
+    }
+
     [Fact]
     public void Two_contexts_list_and_count_the_committed_items_by_index_and_from_storage()
     {
@@ -34,10 +48,7 @@ public class ContextRegistersTests
 
         for (var pass = 0; pass < 2; pass++)
         {
-            Assert.Equal(new long[] { 1, 2 }, Ids(register.GetEnumeratorByContext1(1)));
-            Assert.Equal(1, register.GetObjectsCountByContext1(2));
-            Assert.Equal(new long[] { 1, 3 }, Ids(register.GetEnumeratorByContext2("red")));
-            Assert.Equal(1, register.GetObjectsCountByContext2("blue"));
+            AssertListedByShopAndColor(register);
             Assert.Equal(pass == 0 ? 0 : 4, world.Mapper.Queries);
             identities.Stop();
         }
@@ -54,12 +65,8 @@ public class ContextRegistersTests
 
         for (var pass = 0; pass < 2; pass++)
         {
-            Assert.Equal(new long[] { 1, 2 }, Ids(register.GetEnumeratorByContext1(1)));
-            Assert.Equal(1, register.GetObjectsCountByContext1(2));
-            Assert.Equal(new long[] { 1, 3 }, Ids(register.GetEnumeratorByContext2("red")));
-            Assert.Equal(1, register.GetObjectsCountByContext2("blue"));
-            Assert.Equal(3, register.FindByKey("C")?.Identity);
-            Assert.True(register.ExistsByKey("B"));
+            AssertListedByShopAndColor(register);
+            AssertFoundByCode(register);
             Assert.Equal(pass == 0 ? 0 : 4, world.Mapper.Queries);
             identities.Stop();
         }
@@ -78,8 +85,7 @@ public class ContextRegistersTests
         {
             Assert.Equal(new long[] { 1, 2 }, Ids(register.GetEnumeratorByContext(1)));
             Assert.Equal(1, register.GetObjectsCountByContext(2));
-            Assert.Equal(3, register.FindByKey("C")?.Identity);
-            Assert.True(register.ExistsByKey("B"));
+            AssertFoundByCode(register);
             Assert.Equal(pass == 0 ? 0 : 2, world.Mapper.Queries);
             identities.Stop();
         }
