@@ -87,7 +87,7 @@ public abstract class BaseMappersQueueItemRepair : IMappersQueueItemRepair, IQue
                          .ConfigureAwait(false);
 
         // Only Successful counts as true. Repair and every other result give false.
-        return result == QueueItemProcessResult.Successful ? true : false;
+        return result == QueueItemProcessResult.Successful;
     }
 
 
@@ -99,7 +99,7 @@ public abstract class BaseMappersQueueItemRepair : IMappersQueueItemRepair, IQue
 
         var result = DoProcess(queue, ProcessMode.TryProcess);
 
-        return result == QueueItemProcessResult.Successful ? true : false;
+        return result == QueueItemProcessResult.Successful;
     }
 
     /// <inheritdoc />
@@ -112,7 +112,7 @@ public abstract class BaseMappersQueueItemRepair : IMappersQueueItemRepair, IQue
         var result = await DoProcessAsync(queue, ProcessMode.TryRollback)
                          .ConfigureAwait(false);
 
-        return result == QueueItemProcessResult.Successful ? true : false;
+        return result == QueueItemProcessResult.Successful;
     }
 
     /// <inheritdoc />
@@ -124,7 +124,7 @@ public abstract class BaseMappersQueueItemRepair : IMappersQueueItemRepair, IQue
 
         var result = DoProcess(queue, ProcessMode.TryRollback);
 
-        return result == QueueItemProcessResult.Successful ? true : false;
+        return result == QueueItemProcessResult.Successful;
     }
 
 

@@ -60,7 +60,7 @@ public class DomainBehaviourEndUnitOfWorkIntercepter: IDomainBehaviour
                 ExceptionDispatchInfo.Capture(tie.InnerException).Throw();
             }
 
-            ExceptionDispatchInfo.Capture((Exception)tie).Throw();
+            ExceptionDispatchInfo.Capture(tie).Throw();
             throw;
         }
     }
@@ -100,7 +100,7 @@ public class DomainBehaviourEndUnitOfWorkIntercepter: IDomainBehaviour
                 ExceptionDispatchInfo.Capture(tie.InnerException).Throw();
             }
 
-            ExceptionDispatchInfo.Capture((Exception)tie).Throw();
+            ExceptionDispatchInfo.Capture(tie).Throw();
             throw;
         }
     }

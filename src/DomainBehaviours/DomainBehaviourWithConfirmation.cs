@@ -92,7 +92,7 @@ public class DomainBehaviourWithConfirmation: BaseDomainBehaviourWithConfirmatio
                     ExceptionDispatchInfo.Capture(tie.InnerException).Throw();
                 }
 
-                ExceptionDispatchInfo.Capture((Exception)tie).Throw();
+                ExceptionDispatchInfo.Capture(tie).Throw();
                 throw;
             }
 
@@ -112,7 +112,7 @@ public class DomainBehaviourWithConfirmation: BaseDomainBehaviourWithConfirmatio
                     ExceptionDispatchInfo.Capture(tie.InnerException).Throw();
                 }
 
-                ExceptionDispatchInfo.Capture((Exception)tie).Throw();
+                ExceptionDispatchInfo.Capture(tie).Throw();
                 throw;
             }
 
@@ -173,7 +173,7 @@ public class DomainBehaviourWithConfirmation: BaseDomainBehaviourWithConfirmatio
                     ExceptionDispatchInfo.Capture(tie.InnerException).Throw();
                 }
 
-                ExceptionDispatchInfo.Capture((Exception)tie).Throw();
+                ExceptionDispatchInfo.Capture(tie).Throw();
                 throw;
             }
 
@@ -232,7 +232,7 @@ public class DomainBehaviourWithConfirmation: BaseDomainBehaviourWithConfirmatio
                     ExceptionDispatchInfo.Capture(tie.InnerException).Throw();
                 }
 
-                ExceptionDispatchInfo.Capture((Exception)tie).Throw();
+                ExceptionDispatchInfo.Capture(tie).Throw();
                 throw;
             }
 
@@ -276,7 +276,7 @@ public class DomainBehaviourWithConfirmation: BaseDomainBehaviourWithConfirmatio
                 ExceptionDispatchInfo.Capture(tie.InnerException).Throw();
             }
 
-            ExceptionDispatchInfo.Capture((Exception)tie).Throw();
+            ExceptionDispatchInfo.Capture(tie).Throw();
             throw;
         }
     }
@@ -300,7 +300,7 @@ public class DomainBehaviourWithConfirmation: BaseDomainBehaviourWithConfirmatio
                 ExceptionDispatchInfo.Capture(tie.InnerException).Throw();
             }
 
-            ExceptionDispatchInfo.Capture((Exception)tie).Throw();
+            ExceptionDispatchInfo.Capture(tie).Throw();
             throw;
         }
     }

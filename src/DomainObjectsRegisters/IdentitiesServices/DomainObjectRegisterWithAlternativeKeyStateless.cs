@@ -4,7 +4,6 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices
     using Acme.Wattle.DomainObjects.Interfaces;
     using Acme.Wattle.Infrastructures;
     using static Acme.Wattle.Infrastructures.Instrumentations;
-    using Acme.Wattle.Infrastructures.Interfaces.Monitors;
     using Acme.Wattle.Mappers.Interfaces;
     using Acme.Wattle.Mappers.Primitives;
     using Acme.Wattle.Caching.Interfaces;
@@ -103,7 +102,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices
             {
                 // This sub-monitor is added only when an identities service exists, while the key
                 // cache monitor is always added.
-                m_registerInfrastructureMonitor.AddSubMonitor((IInfrastructureMonitor?)m_identitiesService?.InfrastructureMonitor);
+                m_registerInfrastructureMonitor.AddSubMonitor(m_identitiesService?.InfrastructureMonitor);
             }
 
             m_registerInfrastructureMonitor.AddSubMonitor(m_domainObjectsByKey.InfrastructureMonitor);

@@ -65,7 +65,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices
             // The identities service is monitored only when it is present.
             if (m_identitiesService != null)
             {
-                m_registerInfrastructureMonitor.AddSubMonitor(((IIdentities)m_identitiesService)?.InfrastructureMonitor);
+                m_registerInfrastructureMonitor.AddSubMonitor(m_identitiesService?.InfrastructureMonitor);
             }
         }
 
@@ -77,25 +77,25 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices
             // follows.
             base.BeginStop();
 
-            ((IDrivenObject)m_identitiesService)?.BeginStop();
+            m_identitiesService?.BeginStop();
         }
         public override void Start()
         {
             base.Start();
 
-            ((IDrivenObject)m_identitiesService)?.Start();
+            m_identitiesService?.Start();
         }
         public override void Stop()
         {
             base.Stop();
 
-            ((IDrivenObject)m_identitiesService)?.Stop();
+            m_identitiesService?.Stop();
         }
         public override void WaitStop()
         {
             base.WaitStop();
 
-            ((IDrivenObject)m_identitiesService)?.WaitStop();
+            m_identitiesService?.WaitStop();
         }
 
         public override bool GlobalIsReady
@@ -107,7 +107,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices
                 // ready. A false base result skips the service check.
                 if (globalIsReady && m_identitiesService != null)
                 {
-                    globalIsReady = ((IDeferredReadyObject)m_identitiesService).GlobalIsReady;
+                    globalIsReady = m_identitiesService.GlobalIsReady;
                 }
 
                 return globalIsReady;
@@ -334,7 +334,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices
         
         private void DoRemoveDomainObject(long identity)
         {
-            ((IIdentities)m_identitiesService).Remove(identity);
+            m_identitiesService.Remove(identity);
         }
 
         protected virtual IUnitOfWorkCommitVerifying CreateUnitOfWorkCommitVerifyingDelegate(IDomainObject domainObject)

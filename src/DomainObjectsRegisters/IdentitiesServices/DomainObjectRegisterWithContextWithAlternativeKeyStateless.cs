@@ -81,22 +81,22 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices {
 
         public override void BeginStop() {
             base.BeginStop();
-            (m_identitiesService as IDrivenObject)?.BeginStop();
+            m_identitiesService?.BeginStop();
         }
 
         public override void Start() {
             base.Start();
-            (m_identitiesService as IDrivenObject)?.Start();
+            m_identitiesService?.Start();
         }
 
         public override void Stop() {
             base.Stop();
-            (m_identitiesService as IDrivenObject)?.Stop();
+            m_identitiesService?.Stop();
         }
 
         public override void WaitStop() {
             base.WaitStop();
-            (m_identitiesService as IDrivenObject)?.WaitStop();
+            m_identitiesService?.WaitStop();
         }
 
         /// <summary>
@@ -146,7 +146,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices {
         /// </summary>
         public override async ValueTask<IDomainObject?> FindAsync(long identity, CancellationToken cancellationToken = default) {
             if (m_identitiesService is not null) {
-                var result = (m_identitiesService as IIdentities).Find(identity);
+                var result = m_identitiesService.Find(identity);
                 if (result == IdentitiesServiceResult.NotFound) {
                     return null;
                 }
@@ -156,7 +156,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices {
 
         public override IDomainObject? Find(long identity) {
             if (m_identitiesService is not null) {
-                var result = (m_identitiesService as IIdentities).Find(identity);
+                var result = m_identitiesService.Find(identity);
                 if (result == IdentitiesServiceResult.NotFound) {
                     return null;
                 }
@@ -170,7 +170,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices {
         /// </summary>
         public override async ValueTask<bool> ExistsAsync(long identity, CancellationToken cancellationToken = default) {
             if (m_identitiesService is not null) {
-                var result = (m_identitiesService as IIdentities).Find(identity);
+                var result = m_identitiesService.Find(identity);
                 if (result == IdentitiesServiceResult.NotFound) {
                     return false;
                 }
@@ -183,7 +183,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices {
 
         public override bool Exists(long identity) {
             if (m_identitiesService is not null) {
-                var result = (m_identitiesService as IIdentities).Find(identity);
+                var result = m_identitiesService.Find(identity);
                 if (result == IdentitiesServiceResult.NotFound) {
                     return false;
                 }
@@ -204,7 +204,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices {
                 throw new ArgumentNullException(nameof(key));
             }
             if (m_identitiesService is not null) {
-                var result = ((m_identitiesService as IIdentitiesWithAlternativeKey<TAlternativeKey>).AlternativeKey).FindKey(key, out long existsIdentity);
+                var result = m_identitiesService.AlternativeKey.FindKey(key, out long existsIdentity);
                 if (result == IdentitiesServiceResult.NotFound) {
                     return null;
                 }
@@ -257,7 +257,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices {
                 throw new ArgumentNullException(nameof(key));
             }
             if (m_identitiesService is not null) {
-                var result = ((m_identitiesService as IIdentitiesWithAlternativeKey<TAlternativeKey>).AlternativeKey).FindKey(key, out long existsIdentity);
+                var result = m_identitiesService.AlternativeKey.FindKey(key, out long existsIdentity);
                 if (result == IdentitiesServiceResult.NotFound) {
                     return null;
                 }
@@ -301,7 +301,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices {
                 return true;
             }
             if (m_identitiesService is not null) {
-                var result = ((m_identitiesService as IIdentitiesWithAlternativeKey<TAlternativeKey>).AlternativeKey).FindKey(key, out long existsIdentity);
+                var result = m_identitiesService.AlternativeKey.FindKey(key, out long existsIdentity);
                 if (result == IdentitiesServiceResult.NotFound) {
                     return false;
                 }
@@ -321,7 +321,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices {
                 return true;
             }
             if (m_identitiesService is not null) {
-                var result = ((m_identitiesService as IIdentitiesWithAlternativeKey<TAlternativeKey>).AlternativeKey).FindKey(key, out long existsIdentity);
+                var result = m_identitiesService.AlternativeKey.FindKey(key, out long existsIdentity);
                 if (result == IdentitiesServiceResult.NotFound) {
                     return false;
                 }
@@ -436,7 +436,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices {
         /// deferred removal and for rolling back an add.
         /// </summary>
         private void DoRemoveDomainObject(long identity, TAlternativeKey key) {
-            (m_identitiesService as IIdentities)?.Remove(identity);
+            m_identitiesService?.Remove(identity);
             m_domainObjectsByKey.Remove(key);
         }
 
