@@ -72,7 +72,7 @@ public abstract class BaseDomainBehaviourWithConfirmation: IDomainBehaviour
         m_exceptionPolicy = exceptionPolicy ?? throw new ArgumentNullException(nameof(exceptionPolicy));
 
         m_mappers = mappers ?? throw new ArgumentNullException(nameof(mappers));
-        // This may be null and is passed through unchecked to the repair behaviour.
+        // This may be null here; the repair behaviour, built on the first unsuccessful close, rejects null.
         m_queueRepair = queueRepair; // Менеджер для регистрации процедуры восстановления результата транзакции
     }
 

@@ -178,8 +178,8 @@ namespace Acme.Wattle.DomainObjects.DomainBehaviours
                 m_owner = owner;
                 m_mappers = mappers ?? throw new ArgumentNullException(nameof(mappers));
 
-                // Initialization receives the monitor captured by Save. A null monitor presumably
-                // leads to the DoNotInitialized path, which does nothing here.
+                // Initialization receives the monitor captured by Save. A null monitor still marks
+                // the behaviour initialized, and the repair item then skips the open-transaction check.
                 DoInitialize(transactionMonitor);
             }
 
@@ -218,8 +218,8 @@ namespace Acme.Wattle.DomainObjects.DomainBehaviours
             #region Не проинициализированно.
 
             /// <summary>
-            /// Nothing is run when there is no monitor, so neither the success action nor the
-            /// failure action fires in that case.
+            /// Not reached here: the constructor always initializes the behaviour, even with a null
+            /// monitor.
             /// </summary>
             protected override void DoNotInitialized()
             {
