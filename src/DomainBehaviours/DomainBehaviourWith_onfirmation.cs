@@ -132,7 +132,7 @@ namespace Acme.Wattle.DomainObjects.DomainBehaviours
                     // original stack, so callers see the real exception. The final throw is never
                     // reached and only satisfies the compiler.
                     if (ex.InnerException is not null)
-                        ExceptionDispatchInfo.Capture(ex.InnerException!).Throw();
+                        ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
                     ExceptionDispatchInfo.Capture(ex).Throw();
                     throw;
                 }
@@ -149,7 +149,7 @@ namespace Acme.Wattle.DomainObjects.DomainBehaviours
                 catch (TargetInvocationException ex)
                 {
                     if (ex.InnerException is not null)
-                        ExceptionDispatchInfo.Capture(ex.InnerException!).Throw();
+                        ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
                     ExceptionDispatchInfo.Capture(ex).Throw();
                     throw;
                 }
@@ -211,7 +211,7 @@ namespace Acme.Wattle.DomainObjects.DomainBehaviours
                 catch (TargetInvocationException ex)
                 {
                     if (ex.InnerException is not null)
-                        ExceptionDispatchInfo.Capture(ex.InnerException!).Throw();
+                        ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
                     ExceptionDispatchInfo.Capture(ex).Throw();
                     throw;
                 }
@@ -270,7 +270,7 @@ namespace Acme.Wattle.DomainObjects.DomainBehaviours
                 catch (TargetInvocationException ex)
                 {
                     if (ex.InnerException is not null)
-                        ExceptionDispatchInfo.Capture(ex.InnerException!).Throw();
+                        ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
                     ExceptionDispatchInfo.Capture(ex).Throw();
                     throw;
                 }
@@ -316,7 +316,7 @@ namespace Acme.Wattle.DomainObjects.DomainBehaviours
             catch (TargetInvocationException ex)
             {
                 if (ex.InnerException is not null)
-                    ExceptionDispatchInfo.Capture(ex.InnerException!).Throw();
+                    ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
                 ExceptionDispatchInfo.Capture(ex).Throw();
                 throw;
             }
@@ -338,7 +338,7 @@ namespace Acme.Wattle.DomainObjects.DomainBehaviours
             catch (TargetInvocationException ex)
             {
                 if (ex.InnerException is not null)
-                    ExceptionDispatchInfo.Capture(ex.InnerException!).Throw();
+                    ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
                 ExceptionDispatchInfo.Capture(ex).Throw();
                 throw;
             }
