@@ -233,7 +233,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices
         }
 
         #endregion
-        #region IDomainObjectRegistryManagement
+        #region IDomainObjectRegisterManagement
 
         public void RemoveDomainObject(IDomainObject domainObject)
         {
@@ -282,7 +282,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices
                 var identity = domainObject.Identity;
                 // Contexts are decoded before anything is registered, so a throwing decoder leaves
                 // no behaviour behind.
-                var (Context1, Context2) = m_decodeDomainObject(domainObject);
+                var (context1, context2) = m_decodeDomainObject(domainObject);
 
                 // The index is updated at once, and this callback takes the entry out again if the
                 // unit of work fails.
@@ -294,7 +294,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices
                 // the fail callback.
                 UnitOfWorkProvider.Instance.AddBehaviour(domainBehaviourWithConfirmation);
 
-                m_identitiesService.Add(identity, Context1, Context2);
+                m_identitiesService.Add(identity, context1, context2);
             }
         }
         
@@ -315,7 +315,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices
                 var identity = domainObject.Identity;
                 // Contexts are decoded before anything is registered, so a throwing decoder leaves
                 // no behaviour behind.
-                var (Context1, Context2) = m_decodeDomainObject(domainObject);
+                var (context1, context2) = m_decodeDomainObject(domainObject);
 
                 domainBehaviourWithConfirmation.SetFailAll(delegate
                 {
@@ -325,7 +325,7 @@ namespace Acme.Wattle.DomainObjects.DomainObjectsRegisters.IdentitiesServices
                 UnitOfWorkProvider.Instance.AddBehaviour(domainBehaviourWithConfirmation);
 
                 // The service's ValueTask is returned unawaited, so the caller completes the add.
-                return m_identitiesService.AddAsync(identity, Context1, Context2, cancellationToken);
+                return m_identitiesService.AddAsync(identity, context1, context2, cancellationToken);
             }    
 
             // With no identities service there is nothing to index, so the add completes at once.
